@@ -618,7 +618,7 @@ namespace Teldatia.RInterface.Engine {
                     Array.Resize(ref buf, count + 2);
                 }
                 Marshal.Copy(buf, 0, s1, buf.Length);
-                return q.UserReply.Length;
+                return q.UserReply == null ? 0 : q.UserReply.Length + 1;
             } else
                 return 0;
         }
