@@ -370,7 +370,7 @@ namespace Teldatia.RInterface.Engine {
 			Teldatia.RInterface.Engine.PInvoke.R.Rf_protect(vec);
 			Teldatia.RInterface.Engine.PInvoke.R.Rf_protect(s);
 			for (int i = 0; i < values.Length; i++) {
-				Teldatia.RInterface.Engine.PInvoke.R.SET_STRING_ELT(vec, i, Teldatia.RInterface.Engine.PInvoke.R.Rf_mkChar(values[i]));
+				Teldatia.RInterface.Engine.PInvoke.R.SET_STRING_ELT(vec, i, Teldatia.RInterface.Engine.PInvoke.R.Rf_mkChar(values[i] ?? ""));
 			}
 			Teldatia.RInterface.Engine.PInvoke.R.Rf_setVar(s, vec, R_Global_Env);
 			Teldatia.RInterface.Engine.PInvoke.R.Rf_unprotect(2);
@@ -395,7 +395,7 @@ namespace Teldatia.RInterface.Engine {
                 throw new Exception("Cannot create an data frame with empty rows");
 
 
-            Type[] types = tuples.First().Select(q => q.GetType()).ToArray();
+            Type[] types = Enumerable.Range(0, tupleLen).Select(c => (tuples.Select(q => q[c]).FirstOrDefault(v => v != null) ?? "").GetType()).ToArray();
 
             IntPtr dfVector = Teldatia.RInterface.Engine.PInvoke.R.Rf_allocVector(Teldatia.RInterface.Engine.PInvoke.SEXPTYPE.VECSXP, fieldCount);
 			Teldatia.RInterface.Engine.PInvoke.R.Rf_protect(dfVector);
@@ -494,7 +494,7 @@ namespace Teldatia.RInterface.Engine {
                 default:
                     string[] pp = MakeTypedArray<string>(p);
                     for (int j = 0; j < pp.Length; j++) {
-                        IntPtr charVector = Teldatia.RInterface.Engine.PInvoke.R.Rf_mkChar(pp[j]);
+                        IntPtr charVector = Teldatia.RInterface.Engine.PInvoke.R.Rf_mkChar(pp[j] ?? "");
 						Teldatia.RInterface.Engine.PInvoke.R.Rf_protect(charVector);
 						Teldatia.RInterface.Engine.PInvoke.R.SET_STRING_ELT(fieldVector, j, charVector);
 						Teldatia.RInterface.Engine.PInvoke.R.Rf_unprotect(1);

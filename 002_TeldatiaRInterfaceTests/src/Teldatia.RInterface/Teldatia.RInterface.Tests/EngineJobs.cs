@@ -60,6 +60,9 @@ namespace Teldatia.RInterface.Tests
 			Assert.AreEqual(new string[] { "name", "value" }, colNames);
 			Assert.AreEqual(new int[] { 1, 2 }, rowNames);
 			Assert.AreEqual(tuples, frame);
+			var gaps = new List<object[]> { new object[] { null, null }, new object[] { "b", 2.5 } };
+			Assert.AreEqual(new List<object[]> { new object[] { "", 0.0 }, new object[] { "b", 2.5 } }, rEngine.SetVar("gaps", gaps, null).GetVar("gaps").AsDataFrame(out colNames, out rowNames));
+			Assert.AreEqual(new string[] { "", "c" }, rEngine.SetVar("texts", new string[] { null, "c" }).GetVar("texts").AsStringArray());
 		}
 
 		[Test]
