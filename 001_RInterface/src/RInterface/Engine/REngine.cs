@@ -136,6 +136,10 @@ namespace Teldatia.RInterface.Engine {
             Teldatia.RInterface.Engine.PInvoke.RParseStatus status;
             IntPtr statusVector = Teldatia.RInterface.Engine.PInvoke.R.R_ParseVector(strVector, -1, out status, R_NilValue);
             Teldatia.RInterface.Engine.PInvoke.R.Rf_protect(statusVector);
+            if (status != Teldatia.RInterface.Engine.PInvoke.RParseStatus.PARSE_OK) {
+				Teldatia.RInterface.Engine.PInvoke.R.Rf_unprotect(2);
+                throw new Exception("The R code could not be parsed.");
+            }
             int err;
             var len = Teldatia.RInterface.Engine.PInvoke.R.Rf_length(statusVector);
 			for (int i = 0; i < len; i++) {
@@ -145,6 +149,10 @@ namespace Teldatia.RInterface.Engine {
 				Teldatia.RInterface.Engine.PInvoke.R.Rf_unprotect(1);
 				Teldatia.RInterface.Engine.PInvoke.R.Rf_protect(res);
 				Teldatia.RInterface.Engine.PInvoke.R.Rf_unprotect(1);
+				if (err != 0) {
+					Teldatia.RInterface.Engine.PInvoke.R.Rf_unprotect(2);
+					throw new Exception("The R code failed to run.");
+				}
 			}
 			Teldatia.RInterface.Engine.PInvoke.R.Rf_unprotect(2);
         }

@@ -35,8 +35,9 @@ namespace Teldatia.RInterface.Tests
 		[Test]
 		public void AnRErrorIsWrittenAndTheNextExecuteWorks()
 		{
-			rEngine.Execute("stop(\"broken on purpose\")");
+			Assert.AreEqual("The R code failed to run.", Assert.Throws<Exception>(() => rEngine.Execute("stop(\"broken on purpose\")")).Message);
 			StringAssert.Contains("broken on purpose", messages);
+			Assert.AreEqual("The R code could not be parsed.", Assert.Throws<Exception>(() => rEngine.Execute("first <- (")).Message);
 			rEngine.Execute("first <- 20L\r\nsecond <- first + 1L");
 			Assert.AreEqual(21, rEngine.GetVar("second").AsInteger());
 		}
