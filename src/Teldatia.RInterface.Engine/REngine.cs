@@ -25,12 +25,12 @@ namespace Teldatia.RInterface.Engine {
         GCHandle[] keepHandles = new GCHandle[10];
 
         internal string[] GetClass(IntPtr obj) {
-			IntPtr protect = Teldatia.RInterface.Engine.PInvoke.R.Rf_getAttrib(obj, R_ClassSymbol);
-			Teldatia.RInterface.Engine.PInvoke.R.Rf_protect(protect);
-			int ln = Teldatia.RInterface.Engine.PInvoke.R.Rf_length(protect);
+			IntPtr classAttribute = Teldatia.RInterface.Engine.PInvoke.R.Rf_getAttrib(obj, R_ClassSymbol);
+			Teldatia.RInterface.Engine.PInvoke.R.Rf_protect(classAttribute);
+			int ln = Teldatia.RInterface.Engine.PInvoke.R.Rf_length(classAttribute);
 			string[] names = new string[ln];
 			for (var ri = 0; ri < names.Length; ri++) {
-				names[ri] = Teldatia.RInterface.Engine.PInvoke.R.Rf_translateChar(Teldatia.RInterface.Engine.PInvoke.R.STRING_ELT(protect, ri));
+				names[ri] = Teldatia.RInterface.Engine.PInvoke.R.Rf_translateChar(Teldatia.RInterface.Engine.PInvoke.R.STRING_ELT(classAttribute, ri));
 			}
 			Teldatia.RInterface.Engine.PInvoke.R.Rf_unprotect(1);
 			return names;
@@ -134,16 +134,16 @@ namespace Teldatia.RInterface.Engine {
             IntPtr strVector = Teldatia.RInterface.Engine.PInvoke.R.Rf_mkString(code);
             Teldatia.RInterface.Engine.PInvoke.R.Rf_protect(strVector);
             Teldatia.RInterface.Engine.PInvoke.RParseStatus status;
-            IntPtr statusVector = Teldatia.RInterface.Engine.PInvoke.R.R_ParseVector(strVector, -1, out status, R_NilValue);
-            Teldatia.RInterface.Engine.PInvoke.R.Rf_protect(statusVector);
+            IntPtr exprVector = Teldatia.RInterface.Engine.PInvoke.R.R_ParseVector(strVector, -1, out status, R_NilValue);
+            Teldatia.RInterface.Engine.PInvoke.R.Rf_protect(exprVector);
             if (status != Teldatia.RInterface.Engine.PInvoke.RParseStatus.PARSE_OK) {
 				Teldatia.RInterface.Engine.PInvoke.R.Rf_unprotect(2);
                 throw new Exception("The R code could not be parsed.");
             }
             int err;
-            var len = Teldatia.RInterface.Engine.PInvoke.R.Rf_length(statusVector);
+            var len = Teldatia.RInterface.Engine.PInvoke.R.Rf_length(exprVector);
 			for (int i = 0; i < len; i++) {
-				IntPtr element = Teldatia.RInterface.Engine.PInvoke.R.VECTOR_ELT(statusVector, i);
+				IntPtr element = Teldatia.RInterface.Engine.PInvoke.R.VECTOR_ELT(exprVector, i);
 				Teldatia.RInterface.Engine.PInvoke.R.Rf_protect(element);
 				var res = Teldatia.RInterface.Engine.PInvoke.R.R_tryEval(element, R_Global_Env, out err);
 				Teldatia.RInterface.Engine.PInvoke.R.Rf_unprotect(1);
@@ -162,7 +162,7 @@ namespace Teldatia.RInterface.Engine {
         }
 
         public unsafe REngine SetVar(string name, double[][] matrix) {
-            int expectedSize = GetJaggerSize(matrix);
+            int expectedSize = GetJaggedSize(matrix);
             IntPtr newVar = Teldatia.RInterface.Engine.PInvoke.R.Rf_allocVector(Teldatia.RInterface.Engine.PInvoke.SEXPTYPE.REALSXP, expectedSize);
             IntPtr s = Teldatia.RInterface.Engine.PInvoke.R.Rf_install(name);
 			Teldatia.RInterface.Engine.PInvoke.R.Rf_protect(newVar);
@@ -192,7 +192,7 @@ namespace Teldatia.RInterface.Engine {
         }
 
         public unsafe REngine SetVar(string name, int[][] matrix) {
-            int expectedSize = GetJaggerSize(matrix);
+            int expectedSize = GetJaggedSize(matrix);
             IntPtr newVar = Teldatia.RInterface.Engine.PInvoke.R.Rf_allocVector(Teldatia.RInterface.Engine.PInvoke.SEXPTYPE.INTSXP, expectedSize);
             IntPtr s = Teldatia.RInterface.Engine.PInvoke.R.Rf_install(name);
 			Teldatia.RInterface.Engine.PInvoke.R.Rf_protect(newVar);
@@ -224,7 +224,7 @@ namespace Teldatia.RInterface.Engine {
 			return this;
         }
 
-        private int GetJaggerSize<T>(T[][] matrix) {
+        private int GetJaggedSize<T>(T[][] matrix) {
             int len = 0;
             foreach (T[] array in matrix)
                 len += array.Length;
@@ -295,9 +295,9 @@ namespace Teldatia.RInterface.Engine {
 			IntPtr dt_classattrib = GetProtectedVectorForType(typeof(string), 2);
 			FillVector(dt_classattrib, new object[]{"POSIXt", "POSIXct"}, typeof(string));
 			Teldatia.RInterface.Engine.PInvoke.R.Rf_setAttrib(scalar, R_ClassSymbol, dt_classattrib);
-			IntPtr classSymbol = Teldatia.RInterface.Engine.PInvoke.R.Rf_install("tzone");
-			Teldatia.RInterface.Engine.PInvoke.R.Rf_protect(classSymbol);
-			Teldatia.RInterface.Engine.PInvoke.R.Rf_setAttrib (scalar, classSymbol, Teldatia.RInterface.Engine.PInvoke.R.Rf_mkString("GMT"));
+			IntPtr tzoneSymbol = Teldatia.RInterface.Engine.PInvoke.R.Rf_install("tzone");
+			Teldatia.RInterface.Engine.PInvoke.R.Rf_protect(tzoneSymbol);
+			Teldatia.RInterface.Engine.PInvoke.R.Rf_setAttrib (scalar, tzoneSymbol, Teldatia.RInterface.Engine.PInvoke.R.Rf_mkString("GMT"));
 			Teldatia.RInterface.Engine.PInvoke.R.Rf_unprotect(4);
 			
 			return this;
@@ -330,9 +330,9 @@ namespace Teldatia.RInterface.Engine {
 			IntPtr dt_classattrib = GetProtectedVectorForType(typeof(string), 2);
 			FillVector(dt_classattrib, new object[]{"POSIXt", "POSIXct"}, typeof(string));
 			Teldatia.RInterface.Engine.PInvoke.R.Rf_setAttrib(vec, R_ClassSymbol, dt_classattrib);
-			IntPtr classSymbol = Teldatia.RInterface.Engine.PInvoke.R.Rf_install("tzone");
-			Teldatia.RInterface.Engine.PInvoke.R.Rf_protect(classSymbol);
-			Teldatia.RInterface.Engine.PInvoke.R.Rf_setAttrib (vec, classSymbol, Teldatia.RInterface.Engine.PInvoke.R.Rf_mkString("GMT"));
+			IntPtr tzoneSymbol = Teldatia.RInterface.Engine.PInvoke.R.Rf_install("tzone");
+			Teldatia.RInterface.Engine.PInvoke.R.Rf_protect(tzoneSymbol);
+			Teldatia.RInterface.Engine.PInvoke.R.Rf_setAttrib (vec, tzoneSymbol, Teldatia.RInterface.Engine.PInvoke.R.Rf_mkString("GMT"));
             Teldatia.RInterface.Engine.PInvoke.R.Rf_setVar(s, vec, R_Global_Env);
 			Teldatia.RInterface.Engine.PInvoke.R.Rf_unprotect(4);
 
@@ -476,33 +476,33 @@ namespace Teldatia.RInterface.Engine {
             return result;
         }
 
-        private void FillVector(IntPtr fieldVector, object[] p, Type type) {
+        private void FillVector(IntPtr fieldVector, object[] values, Type type) {
             IntPtr nvector;
             switch (type.Name) {
                 case "DateTime":
                     nvector = Teldatia.RInterface.Engine.PInvoke.R.REAL(fieldVector);
-                    Marshal.Copy(MakeTypedArray<double>(p), 0, nvector, p.Length);
+                    Marshal.Copy(MakeTypedArray<double>(values), 0, nvector, values.Length);
                     break;
                 case "Double":
                 case "Single":
                 case "Decimal":
                     nvector = Teldatia.RInterface.Engine.PInvoke.R.REAL(fieldVector);
-                    Marshal.Copy(MakeTypedArray<double>(p), 0, nvector, p.Length);
+                    Marshal.Copy(MakeTypedArray<double>(values), 0, nvector, values.Length);
                     break;
                 case "Int32":
                 case "Int16":
                 case "Int64":
                     nvector = Teldatia.RInterface.Engine.PInvoke.R.INTEGER(fieldVector);
-                    Marshal.Copy(MakeTypedArray<int>(p), 0, nvector, p.Length);
+                    Marshal.Copy(MakeTypedArray<int>(values), 0, nvector, values.Length);
                     break;
                 case "Boolean":
                     nvector = Teldatia.RInterface.Engine.PInvoke.R.INTEGER(fieldVector);
-                    Marshal.Copy(MakeTypedArray<int>(p), 0, nvector, p.Length);
+                    Marshal.Copy(MakeTypedArray<int>(values), 0, nvector, values.Length);
                     break;
                 default:
-                    string[] pp = MakeTypedArray<string>(p);
-                    for (int j = 0; j < pp.Length; j++) {
-                        IntPtr charVector = Teldatia.RInterface.Engine.PInvoke.R.Rf_mkChar(pp[j] ?? "");
+                    string[] strings = MakeTypedArray<string>(values);
+                    for (int j = 0; j < strings.Length; j++) {
+                        IntPtr charVector = Teldatia.RInterface.Engine.PInvoke.R.Rf_mkChar(strings[j] ?? "");
 						Teldatia.RInterface.Engine.PInvoke.R.Rf_protect(charVector);
 						Teldatia.RInterface.Engine.PInvoke.R.SET_STRING_ELT(fieldVector, j, charVector);
 						Teldatia.RInterface.Engine.PInvoke.R.Rf_unprotect(1);
@@ -511,10 +511,10 @@ namespace Teldatia.RInterface.Engine {
             }
         }
 
-        private T[] MakeTypedArray<T>(object[] p) {
-            T[] resultv = new T[p.Length];
+        private T[] MakeTypedArray<T>(object[] values) {
+            T[] resultv = new T[values.Length];
             var pos = 0;
-            foreach (var o in p) {
+            foreach (var o in values) {
                 if (o == null) {
                     resultv[pos] = default(T);
                 } else {
@@ -561,9 +561,9 @@ namespace Teldatia.RInterface.Engine {
 				IntPtr dt_classattrib = GetProtectedVectorForType(typeof(string), 2);
 				FillVector(dt_classattrib, new object[]{"POSIXt", "POSIXct"}, typeof(string));
 				Teldatia.RInterface.Engine.PInvoke.R.Rf_setAttrib(vector, R_ClassSymbol, dt_classattrib);
-				IntPtr classSymbol = Teldatia.RInterface.Engine.PInvoke.R.Rf_install("tzone");
-				Teldatia.RInterface.Engine.PInvoke.R.Rf_protect(classSymbol);
-				Teldatia.RInterface.Engine.PInvoke.R.Rf_setAttrib (vector, classSymbol, Teldatia.RInterface.Engine.PInvoke.R.Rf_mkString("GMT"));
+				IntPtr tzoneSymbol = Teldatia.RInterface.Engine.PInvoke.R.Rf_install("tzone");
+				Teldatia.RInterface.Engine.PInvoke.R.Rf_protect(tzoneSymbol);
+				Teldatia.RInterface.Engine.PInvoke.R.Rf_setAttrib (vector, tzoneSymbol, Teldatia.RInterface.Engine.PInvoke.R.Rf_mkString("GMT"));
 				Teldatia.RInterface.Engine.PInvoke.R.Rf_unprotect(2);
 			}
 
@@ -594,9 +594,9 @@ namespace Teldatia.RInterface.Engine {
 
         }
 
-        private int OnWriteConsole(string p1) {
+        private int OnWriteConsole(string message) {
             if (null != WriteMessage) {
-                WriteMessage(this, new MessageEventArgs { Message = p1 });
+                WriteMessage(this, new MessageEventArgs { Message = message });
             }
             return 0;
         }
@@ -609,23 +609,23 @@ namespace Teldatia.RInterface.Engine {
 
         }
 
-        private int OnReadConsole(string p1, IntPtr s1, uint i1, uint i2) {
+        private int OnReadConsole(string prompt, IntPtr buffer, uint length, uint addToHistory) {
             if (null != AskForInput) {
-                AskUserEventArgs q = new AskUserEventArgs { Prompt = p1 };
+                AskUserEventArgs q = new AskUserEventArgs { Prompt = prompt };
                 AskForInput(this, q);
                 var buf = Encoding.UTF8.GetBytes(q.UserReply + "\n" + '\0');
-                long capacity = i1;
+                long capacity = length;
                 if (buf.Length > capacity) {
                     if (capacity < 2)
                         return 0;
-                    int count = (int)Math.Min(capacity - 2, (long)(buf.Length - 2));
+                    int count = (int)Math.Min(capacity - 2, buf.Length - 2);
                     while (count > 0 && (buf[count] & 0xC0) == 0x80)
                         count--;
                     buf[count] = (byte)'\n';
                     buf[count + 1] = 0;
                     Array.Resize(ref buf, count + 2);
                 }
-                Marshal.Copy(buf, 0, s1, buf.Length);
+                Marshal.Copy(buf, 0, buffer, buf.Length);
                 return q.UserReply == null ? 0 : q.UserReply.Length + 1;
             } else
                 return 0;
@@ -699,7 +699,7 @@ namespace Teldatia.RInterface.Engine {
             if (Teldatia.RInterface.Engine.PInvoke.R.Rf_isReal(col)) {
                 double[] arr = new double[count];
                 Marshal.Copy(Teldatia.RInterface.Engine.PInvoke.R.REAL(col), arr, 0, count);
-                if (IfDateTime(col)) {
+                if (IsDateTime(col)) {
                     result = arr.Select(q => FromUnix(q)).ToArray();
                 } else {
                     result = arr;
@@ -731,7 +731,7 @@ namespace Teldatia.RInterface.Engine {
             return result;
         }
 
-        internal bool IfDateTime(IntPtr var) {
+        internal bool IsDateTime(IntPtr var) {
             var classes = GetClass(var);
             if (classes.Length != 2)
                 return false;
@@ -749,9 +749,9 @@ namespace Teldatia.RInterface.Engine {
 
 		internal Array GetNames(IntPtr obj) {
 			Array result = null;
-			var rn = Teldatia.RInterface.Engine.PInvoke.R.Rf_getAttrib(obj, R_NamesSymbol);
-			Teldatia.RInterface.Engine.PInvoke.R.Rf_protect(rn);
-			result = ToNetArray(rn);
+			var names = Teldatia.RInterface.Engine.PInvoke.R.Rf_getAttrib(obj, R_NamesSymbol);
+			Teldatia.RInterface.Engine.PInvoke.R.Rf_protect(names);
+			result = ToNetArray(names);
 			Teldatia.RInterface.Engine.PInvoke.R.Rf_unprotect(1);
 			return result;
 		}

@@ -453,7 +453,7 @@ namespace Teldatia.RInterface.Engine
 
         private bool CheckIfDateTime(IntPtr var)
         {
-            return engine.IfDateTime(var);
+            return engine.IsDateTime(var);
         }
 
         private void ThrowNonCompatible(int unprotect)
