@@ -49,7 +49,7 @@ namespace Teldatia.RInterface.Tests
 					1.4,
 					(decimal)4,
 					15.5,
-					(bool)true,
+					true,
 					new DateTime(2008,01,01),
 					"A"
 				});
@@ -59,7 +59,7 @@ namespace Teldatia.RInterface.Tests
 					1.7,
 					(decimal)15,
 					19.3,
-					(bool)false,
+					false,
 					new DateTime(2008,01,02),
 					"B"
 				});
@@ -69,7 +69,7 @@ namespace Teldatia.RInterface.Tests
 					1.9,
 					(decimal)18,
 					19.11,
-					(bool)false,
+					false,
 					new DateTime(2008,01,03),
 					"C"
 				});
@@ -79,7 +79,7 @@ namespace Teldatia.RInterface.Tests
 					1.11,
 					(decimal)11,
 					99.5,
-					(bool)false,
+					false,
 					new DateTime(2008,01,04),
 					"D"
 				});
@@ -89,7 +89,7 @@ namespace Teldatia.RInterface.Tests
 					1.23,
 					null,
 					(decimal)14,
-					(bool)true,
+					true,
 					new DateTime(2008,01,05),
 					"E"
 				});
@@ -99,7 +99,7 @@ namespace Teldatia.RInterface.Tests
 					1.87,
 					(decimal)66,
 					18.3,
-					(bool)false,
+					false,
 					new DateTime(2008,01,06),
 					"F"
 				});
